@@ -53,8 +53,10 @@ namespace ActualizadorASRFentetecX
             InitializeComponent();
             ShowVersionInfo();
 
-            _updateManager = new ASRUpdateManagaer(VersionsApiBaseUrl);
             _settingsService = new UpdaterSettingsService();
+            // A versions API address in the settings replaces the built-in one.
+            var configuredApiUrl = _settingsService.Load().VersionsApiBaseUrl;
+            _updateManager = new ASRUpdateManagaer(string.IsNullOrWhiteSpace(configuredApiUrl) ? VersionsApiBaseUrl : configuredApiUrl);
             _selfUpdateService = new SelfUpdateService();
             Loaded += MainWindow_Loaded;
         }
@@ -211,6 +213,8 @@ namespace ActualizadorASRFentetecX
                 if (_selfUpdateTriggeredRestart)
                     return;
 
+                ShowStartupUpdateNoticeIfNeeded(allVersions);
+
                 if (tabApps.ItemsSource is List<ASRUpdateManagaer.UpdateAppProduct> apps && apps.Count > 0)
                 {
                     // Preselects the "FenteTecX Local" tab only when that app is not installed but
@@ -291,7 +295,8 @@ namespace ActualizadorASRFentetecX
         }
 
         /// <summary>
-        /// Always rewrites settings with the automatically detected path and the current UTC time.
+        /// Always rewrites settings with the automatically detected path and the current UTC time,
+        /// keeping the log level and the versions API address.
         /// Returns false (and the window closes) when no install path can be resolved from the
         /// parent directory.
         /// </summary>
@@ -313,6 +318,8 @@ namespace ActualizadorASRFentetecX
 
             _settings = new UpdaterSettings
             {
+                LogLevel = _settings.LogLevel,
+                VersionsApiBaseUrl = _settings.VersionsApiBaseUrl,
                 InitialSetupCompleted = true,
                 FentetecInstallPath = autoPath.Value.Path,
                 LastConfiguredAtUtc = DateTime.UtcNow,

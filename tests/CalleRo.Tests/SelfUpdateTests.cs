@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.Versioning;
 using System.Text.Json;
 using CalleRo.Services;
 
@@ -44,6 +45,7 @@ public class SelfUpdateTests(VersionsApiFixture api)
     }
 
     [Fact]
+    [UnsupportedOSPlatform("windows")]
     public async Task The_helper_applies_the_staged_files_after_the_process_ends_and_relaunches()
     {
         using var dir = new TempDirectory();

@@ -8,4 +8,6 @@ public class UpdaterSettings
     public string? FentetecInstallPath { get; set; }
     public DateTime? LastConfiguredAtUtc { get; set; }
     public string? LastDetectionSource { get; set; }
+    /// <summary>Dirección de la API de versiones; vacía, el actualizador usa la suya.</summary>
+    public string? VersionsApiBaseUrl { get; set; }
 }
