@@ -48,13 +48,11 @@ public class ASRUpdateManagaer
 
     public class UpdateReleaseChannel
     {
-        public short Id { get; set; }
         public string Name { get; set; } = string.Empty;
     }
 
     public class UpdatePlatform
     {
-        public short Id { get; set; }
         public string Name { get; set; } = string.Empty;
     }
 
