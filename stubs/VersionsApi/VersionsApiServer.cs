@@ -34,20 +34,22 @@ public static class VersionsApiServer
 
         app.MapGet("/api/versions", (HttpRequest request, string? appId) =>
         {
-            var versions = new JsonArray();
-            foreach (var item in ReadJson(dataDirectory, "versions.json").AsArray().ToList())
+            var versions = ReadJson(dataDirectory, "versions.json").AsArray();
+            foreach (var item in versions.ToList())
             {
+                var entry = item!.AsObject();
                 if (!string.IsNullOrWhiteSpace(appId)
-                    && !string.Equals(item!["appId"]?.GetValue<string>(), appId, StringComparison.OrdinalIgnoreCase))
+                    && !string.Equals(entry["appId"]?.GetValue<string>(), appId, StringComparison.OrdinalIgnoreCase))
+                {
+                    versions.Remove(item);
                     continue;
+                }
 
-                var entry = item!.DeepClone().AsObject();
                 var package = entry["package"]!.GetValue<string>();
                 entry.Remove("package");
                 entry["downloadUrl"] = $"{request.Scheme}://{request.Host}/packages/{Uri.EscapeDataString(package)}";
                 using (var file = File.OpenRead(Path.Combine(packagesDirectory, package)))
                     entry["packageSha256"] = Convert.ToHexString(SHA256.HashData(file));
-                versions.Add(entry);
             }
 
             return Results.Text(versions.ToJsonString(), "application/json");
