@@ -35,7 +35,7 @@ public class SelfUpdateTests(VersionsApiFixture api)
             var staging = manifest.RootElement.GetProperty("StagingDirectory").GetString()!;
             Assert.Equal(SelfUpdateService.GetCurrentAppDirectory(), manifest.RootElement.GetProperty("TargetDirectory").GetString());
             Assert.Equal("1.5.0", File.ReadAllText(Path.Combine(staging, "version.txt")));
-            Assert.True(File.Exists(Path.Combine(staging, "ActualizadorASRFentetecX.dll")));
+            Assert.True(File.Exists(Path.Combine(staging, "notas-1.5.0.txt")));
             Assert.Empty(Directory.GetFiles(selfUpdateDirectory, "*.zip"));
         }
         finally
