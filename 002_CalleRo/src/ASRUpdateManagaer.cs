@@ -171,7 +171,7 @@ public class ASRUpdateManagaer
     /// <summary>The parent of the updater's own folder, since it runs from a subfolder of the install root.</summary>
     public string? TryGetParentAppParentDirectory()
     {
-        return Directory.GetParent(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory))?.FullName;
+        return Directory.GetParent(SelfUpdateService.GetCurrentAppDirectory())?.FullName;
     }
 
     private string? GetFentetecRootPath() => ConfiguredFentetecRootPath ?? TryGetParentAppParentDirectory();
