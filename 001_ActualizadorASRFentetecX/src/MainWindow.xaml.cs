@@ -404,7 +404,7 @@ namespace ActualizadorASRFentetecX
         /// </summary>
         private static int GetAppDisplayOrder(ASRUpdateManagaer.UpdateAppProduct app)
         {
-            return ASRUpdateManagaer.ResolveSubfolderForApp(app.Title) switch
+            return ASRUpdateManagaer.ResolveSubfolderForApp(app) switch
             {
                 "FenteTecX Local" => 0,
                 "Motor de reconocimiento" => 1,
