@@ -11,7 +11,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using static CalleRo.ASRUpdateManagaer;
+using static CalleRo.ASRUpdateManager;
 
 namespace ActualizadorASRFentetecX
 {
@@ -33,7 +33,7 @@ namespace ActualizadorASRFentetecX
             private set { SetValue(CanDownloadProperty, value); }
         }
 
-        private readonly ASRUpdateManagaer _updateManager;
+        private readonly ASRUpdateManager _updateManager;
         private readonly UpdaterSettingsService _settingsService;
         private readonly SelfUpdateService _selfUpdateService;
         private CancellationTokenSource? _downloadCts;
@@ -43,10 +43,10 @@ namespace ActualizadorASRFentetecX
         private bool _selfUpdateNoticeShown;
         private bool _selfUpdateTriggeredRestart;
         private UpdaterSettings _settings = new();
-        private ASRUpdateManagaer.UpdateReleaseChannel? _betaChannel;
-        private readonly Dictionary<string, ASRUpdateManagaer.MinimumRequirementDto> _requirementsById = new(StringComparer.OrdinalIgnoreCase);
+        private ASRUpdateManager.UpdateReleaseChannel? _betaChannel;
+        private readonly Dictionary<string, ASRUpdateManager.MinimumRequirementDto> _requirementsById = new(StringComparer.OrdinalIgnoreCase);
         private List<SyreRaASRVersion> _availableVersions = new();
-        private List<ASRUpdateManagaer.UpdateAppProduct> _catalogApps = new();
+        private List<ASRUpdateManager.UpdateAppProduct> _catalogApps = new();
 
         public MainWindow()
         {
@@ -56,7 +56,7 @@ namespace ActualizadorASRFentetecX
             _settingsService = new UpdaterSettingsService();
             // A versions API address in the settings replaces the built-in one.
             var configuredApiUrl = _settingsService.Load().VersionsApiBaseUrl;
-            _updateManager = new ASRUpdateManagaer(string.IsNullOrWhiteSpace(configuredApiUrl) ? VersionsApiBaseUrl : configuredApiUrl);
+            _updateManager = new ASRUpdateManager(string.IsNullOrWhiteSpace(configuredApiUrl) ? VersionsApiBaseUrl : configuredApiUrl);
             _selfUpdateService = new SelfUpdateService();
             Loaded += MainWindow_Loaded;
         }
@@ -215,15 +215,15 @@ namespace ActualizadorASRFentetecX
 
                 ShowStartupUpdateNoticeIfNeeded(allVersions);
 
-                if (tabApps.ItemsSource is List<ASRUpdateManagaer.UpdateAppProduct> apps && apps.Count > 0)
+                if (tabApps.ItemsSource is List<ASRUpdateManager.UpdateAppProduct> apps && apps.Count > 0)
                 {
                     // Preselects the "FenteTecX Local" tab only when that app is not installed but
                     // has a release. Otherwise it falls back to the first tab, which
                     // GetAppDisplayOrder keeps as the local app when it is present.
-                    var firstVisibleLocalApp = apps.FirstOrDefault(app => ASRUpdateManagaer.ResolveSubfolderForApp(app) == "FenteTecX Local");
+                    var firstVisibleLocalApp = apps.FirstOrDefault(app => ASRUpdateManager.ResolveSubfolderForApp(app) == "FenteTecX Local");
                     if (firstVisibleLocalApp != null)
                     {
-                        string subfolder = ASRUpdateManagaer.ResolveSubfolderForApp(firstVisibleLocalApp);
+                        string subfolder = ASRUpdateManager.ResolveSubfolderForApp(firstVisibleLocalApp);
                         string instalada = _updateManager.GetInstalledVersionLabel(subfolder);
 
                         if (string.IsNullOrWhiteSpace(instalada) && firstVisibleLocalApp.HasNewItem)
@@ -402,9 +402,9 @@ namespace ActualizadorASRFentetecX
         /// Fixed tab order by resolved subfolder name. Unknown apps get 99 and sort after the known
         /// ones, keeping their relative catalog order because OrderBy is stable.
         /// </summary>
-        private static int GetAppDisplayOrder(ASRUpdateManagaer.UpdateAppProduct app)
+        private static int GetAppDisplayOrder(ASRUpdateManager.UpdateAppProduct app)
         {
-            return ASRUpdateManagaer.ResolveSubfolderForApp(app) switch
+            return ASRUpdateManager.ResolveSubfolderForApp(app) switch
             {
                 "FenteTecX Local" => 0,
                 "Motor de reconocimiento" => 1,
@@ -424,7 +424,7 @@ namespace ActualizadorASRFentetecX
             {
                 lstVersions.ItemsSource = null;
 
-                var selectedApp = tabApps.SelectedItem as ASRUpdateManagaer.UpdateAppProduct;
+                var selectedApp = tabApps.SelectedItem as ASRUpdateManager.UpdateAppProduct;
                 if (selectedApp == null || cmbUpdateChannel.SelectedItem is not VersionFilterOption selectedFilter)
                 {
                     _availableVersions.Clear();
@@ -435,8 +435,8 @@ namespace ActualizadorASRFentetecX
                 var appVersions = versions.Where(IsApplicableVersion).ToList();
                 // Beta shows only beta-like channels. Latest and Previous both exclude them.
                 appVersions = selectedFilter.Kind == VersionFilterKind.Beta
-                    ? appVersions.Where(v => ASRUpdateManagaer.IsBetaLike(v.channelName)).ToList()
-                    : appVersions.Where(v => !ASRUpdateManagaer.IsBetaLike(v.channelName)).ToList();
+                    ? appVersions.Where(v => ASRUpdateManager.IsBetaLike(v.channelName)).ToList()
+                    : appVersions.Where(v => !ASRUpdateManager.IsBetaLike(v.channelName)).ToList();
 
                 // Latest keeps the first entry and Previous keeps the rest, relying on the order
                 // returned by GetAvailableVersionsAsync. With one version, Previous is empty. With
@@ -471,7 +471,7 @@ namespace ActualizadorASRFentetecX
             if (_startupUpdateNoticeShown)
                 return;
 
-            if (allVersions == null || tabApps.ItemsSource is not List<ASRUpdateManagaer.UpdateAppProduct> apps)
+            if (allVersions == null || tabApps.ItemsSource is not List<ASRUpdateManager.UpdateAppProduct> apps)
                 return;
 
             var pendingApps = apps
@@ -542,7 +542,7 @@ namespace ActualizadorASRFentetecX
                 return;
 
             _downloadCts = new CancellationTokenSource();
-            var progress = new Progress<ASRUpdateManagaer.DownloadProgress>(UpdateDownloadProgress);
+            var progress = new Progress<ASRUpdateManager.DownloadProgress>(UpdateDownloadProgress);
 
             try
             {
@@ -635,7 +635,7 @@ namespace ActualizadorASRFentetecX
         /// </summary>
         private async Task<List<SyreRaASRVersion>?> UpdateAppBadgesAsync(List<SyreRaASRVersion>? allVersions = null)
         {
-            var apps = tabApps.ItemsSource as List<ASRUpdateManagaer.UpdateAppProduct>;
+            var apps = tabApps.ItemsSource as List<ASRUpdateManager.UpdateAppProduct>;
             if (apps == null || apps.Count == 0)
                 return null;
 
@@ -646,7 +646,7 @@ namespace ActualizadorASRFentetecX
 
                 foreach (var app in apps)
                 {
-                    var subfolder = ASRUpdateManagaer.ResolveSubfolderForApp(app);
+                    var subfolder = ASRUpdateManager.ResolveSubfolderForApp(app);
                     var installedLabel = _updateManager.GetInstalledVersionLabel(subfolder);
                     var installedVersion = _updateManager.GetInstalledVersion(subfolder);
                     bool appInstalled = !string.IsNullOrWhiteSpace(installedLabel);
@@ -657,7 +657,7 @@ namespace ActualizadorASRFentetecX
                     var appVersions = allVersions
                         .Where(v => string.Equals(v.appId, app.Id, StringComparison.OrdinalIgnoreCase))
                         .Where(IsApplicableVersion)
-                        .Where(v => !ASRUpdateManagaer.IsBetaLike(v.channelName))
+                        .Where(v => !ASRUpdateManager.IsBetaLike(v.channelName))
                         .GroupBy(v => v.VersionDisplay.Trim(), StringComparer.OrdinalIgnoreCase)
                         .Select(g => g.First())
                         .ToList();
@@ -689,11 +689,11 @@ namespace ActualizadorASRFentetecX
         }
 
         private AppUpdateSummaryItem BuildSummaryItem(
-            ASRUpdateManagaer.UpdateAppProduct app,
+            ASRUpdateManager.UpdateAppProduct app,
             IReadOnlyCollection<SyreRaASRVersion> allVersions,
             bool isNewItem)
         {
-            var subfolder = ASRUpdateManagaer.ResolveSubfolderForApp(app);
+            var subfolder = ASRUpdateManager.ResolveSubfolderForApp(app);
             var label = _updateManager.GetInstalledVersionLabel(subfolder);
             var version = _updateManager.GetInstalledVersion(subfolder);
             var latest = GetLatestVersionForApp(app, allVersions);
@@ -708,13 +708,13 @@ namespace ActualizadorASRFentetecX
         /// number. Returns null when there is none.
         /// </summary>
         private static SyreRaASRVersion? GetLatestVersionForApp(
-            ASRUpdateManagaer.UpdateAppProduct app,
+            ASRUpdateManager.UpdateAppProduct app,
             IEnumerable<SyreRaASRVersion> allVersions)
         {
             return allVersions
                 .Where(v => string.Equals(v.appId, app.Id, StringComparison.OrdinalIgnoreCase))
                 .Where(IsApplicableVersion)
-                .Where(v => !ASRUpdateManagaer.IsBetaLike(v.channelName))
+                .Where(v => !ASRUpdateManager.IsBetaLike(v.channelName))
                 .OrderByDescending(v => v.publishedAtUtc)
                 .ThenByDescending(v => v.version)
                 .FirstOrDefault();
@@ -1032,7 +1032,7 @@ namespace ActualizadorASRFentetecX
             }
 
             _downloadCts = new CancellationTokenSource();
-            var progress = new Progress<ASRUpdateManagaer.DownloadProgress>(UpdateDownloadProgress);
+            var progress = new Progress<ASRUpdateManager.DownloadProgress>(UpdateDownloadProgress);
 
             try
             {
@@ -1047,11 +1047,11 @@ namespace ActualizadorASRFentetecX
                 // An empty path is treated as cancelled or failed without an exception.
                 if (!string.IsNullOrEmpty(downloadedPath))
                 {
-                    string installedDisplayName = ASRUpdateManagaer.ResolveDisplayTitle(
-                        ASRUpdateManagaer.ResolveSubfolderForVersion(version),
+                    string installedDisplayName = ASRUpdateManager.ResolveDisplayTitle(
+                        ASRUpdateManager.ResolveSubfolderForVersion(version),
                         version.appTitle);
 
-                    string subfolder = ASRUpdateManagaer.ResolveSubfolderForVersion(version);
+                    string subfolder = ASRUpdateManager.ResolveSubfolderForVersion(version);
                     if (subfolder == "FenteTecX Local")
                     {
                         var root = _settings.FentetecInstallPath ?? string.Empty;
@@ -1112,13 +1112,13 @@ namespace ActualizadorASRFentetecX
         /// Progress&lt;T&gt; may post from a worker context, so updates are marshalled to the UI
         /// thread. Sizes use MiB (1,048,576 bytes), so 5,242,880 bytes shows as "5.00 MB".
         /// </summary>
-        private void UpdateDownloadProgress(ASRUpdateManagaer.DownloadProgress progress)
+        private void UpdateDownloadProgress(ASRUpdateManager.DownloadProgress progress)
         {
             Dispatcher.Invoke(() =>
             {
                 switch (progress.Status)
                 {
-                    case ASRUpdateManagaer.ASRInstallationStatus.Downloading:
+                    case ASRUpdateManager.ASRInstallationStatus.Downloading:
                         txtDownloadLabel.Text = "Descargando actualización...";
                         var porcentaje = progress.Percentage.HasValue ? progress.Percentage.Value.ToString("0.0") : "0";
                         var bytesDescargados = (progress.BytesReceived / (1024.0 * 1024.0)).ToString("0.00");
@@ -1133,7 +1133,7 @@ namespace ActualizadorASRFentetecX
                         txtDownloadETA.Text = $"Tiempo restante: {eta}";
                         break;
 
-                    case ASRUpdateManagaer.ASRInstallationStatus.Installing:
+                    case ASRUpdateManager.ASRInstallationStatus.Installing:
                         txtDownloadLabel.Text = "Instalando actualización...";
                         progressBarDownload.Value = progress.Percentage ?? 0;
                         txtDownloadETA.Text = progress.ExtraMessage;

@@ -18,19 +18,19 @@ public class SelfUpdateService
 
     public async Task PrepareCurrentAppAsync(
         SyreRaASRVersion version,
-        IProgress<ASRUpdateManagaer.DownloadProgress> progress,
+        IProgress<ASRUpdateManager.DownloadProgress> progress,
         CancellationToken ct)
     {
         var manifestPath = GetPendingManifestPathForCurrentApp();
         var selfUpdateDirectory = Path.GetDirectoryName(manifestPath)!;
         var staging = Path.Combine(selfUpdateDirectory, "staging");
 
-        var packagePath = await ASRUpdateManagaer.DownloadPackageAsync(version, selfUpdateDirectory, progress, ct, ChunkSizeBytes);
+        var packagePath = await ASRUpdateManager.DownloadPackageAsync(version, selfUpdateDirectory, progress, ct, ChunkSizeBytes);
         try
         {
             if (Directory.Exists(staging))
                 Directory.Delete(staging, recursive: true);
-            ASRUpdateManagaer.ExtractPackage(packagePath, staging, progress, ct);
+            ASRUpdateManager.ExtractPackage(packagePath, staging, progress, ct);
             File.WriteAllText(Path.Combine(staging, "version.txt"), version.VersionDisplay);
         }
         finally

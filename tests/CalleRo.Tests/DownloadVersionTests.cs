@@ -1,4 +1,4 @@
-using static CalleRo.ASRUpdateManagaer;
+using static CalleRo.ASRUpdateManager;
 
 namespace CalleRo.Tests;
 

@@ -29,7 +29,7 @@ public class SelfUpdateTests(VersionsApiFixture api)
         try
         {
             await new SelfUpdateService().PrepareCurrentAppAsync(
-                await api.GetVersionAsync("updater-1.5.0"), new Progress<ASRUpdateManagaer.DownloadProgress>(), default);
+                await api.GetVersionAsync("updater-1.5.0"), new Progress<ASRUpdateManager.DownloadProgress>(), default);
 
             using var manifest = JsonDocument.Parse(File.ReadAllText(manifestPath));
             var staging = manifest.RootElement.GetProperty("StagingDirectory").GetString()!;

@@ -11,7 +11,7 @@ public sealed class VersionsApiFixture : IAsyncLifetime
 
     public string BaseUrl { get; private set; } = string.Empty;
 
-    public ASRUpdateManagaer CreateManager(string? installRoot = null) =>
+    public ASRUpdateManager CreateManager(string? installRoot = null) =>
         new(BaseUrl) { ConfiguredFentetecRootPath = installRoot };
 
     public async Task<SyreRaASRVersion> GetVersionAsync(string updateId) =>

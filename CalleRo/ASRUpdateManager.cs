@@ -14,13 +14,13 @@ namespace CalleRo;
 /// Cliente de la API de versiones: catálogos, versiones y requisitos, y la descarga e
 /// instalación de releases en la carpeta raíz de FenteTec X.
 /// </summary>
-public class ASRUpdateManagaer
+public class ASRUpdateManager
 {
     private static readonly HttpClient Http = new();
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly Uri _baseUri;
 
-    public ASRUpdateManagaer(string baseUrl)
+    public ASRUpdateManager(string baseUrl)
     {
         _baseUri = new Uri(baseUrl.EndsWith('/') ? baseUrl : baseUrl + "/");
     }
