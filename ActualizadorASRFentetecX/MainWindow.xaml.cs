@@ -554,7 +554,7 @@ namespace ActualizadorASRFentetecX
 
                 downloadProgressPanel.Visibility = Visibility.Visible;
                 btnCheckUpdate.IsEnabled = false;
-                DisableDownloadButtons(false);
+                SetDownloadButtonsEnabled(false);
 
                 await _selfUpdateService.PrepareCurrentAppAsync(version, progress, _downloadCts.Token);
 
@@ -622,7 +622,7 @@ namespace ActualizadorASRFentetecX
                     txtDownloadLabel.Text = "Descargando e instalando…";
                     btnCancelDownload.Visibility = Visibility.Visible;
                     btnCheckUpdate.IsEnabled = true;
-                    DisableDownloadButtons(true);
+                    SetDownloadButtonsEnabled(true);
                     ResetProgressDisplay();
                 }
             }
@@ -1038,7 +1038,7 @@ namespace ActualizadorASRFentetecX
             {
                 downloadProgressPanel.Visibility = Visibility.Visible;
                 btnCheckUpdate.IsEnabled = false;
-                DisableDownloadButtons(false);
+                SetDownloadButtonsEnabled(false);
 
                 string downloadDirectory = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, ".."));
                 int chunkSizeBytes = 10 * 1024 * 1024;
@@ -1103,7 +1103,7 @@ namespace ActualizadorASRFentetecX
                 // Always restores the panel and buttons, including after cancellation or errors.
                 downloadProgressPanel.Visibility = Visibility.Collapsed;
                 btnCheckUpdate.IsEnabled = true;
-                DisableDownloadButtons(true);
+                SetDownloadButtonsEnabled(true);
                 ResetProgressDisplay();
             }
         }
@@ -1144,10 +1144,10 @@ namespace ActualizadorASRFentetecX
         }
 
         /// <summary>
-        /// The parameter enables rather than disables: false disables every "Descargar e instalar"
-        /// button through the CanDownload binding.
+        /// False disables every "Descargar e instalar" button through the CanDownload binding, true
+        /// enables them again.
         /// </summary>
-        private void DisableDownloadButtons(bool enable)
+        private void SetDownloadButtonsEnabled(bool enable)
         {
             CanDownload = enable;
         }
