@@ -84,15 +84,15 @@ public class SyreRaASRVersion
         ? "Instalada"
         : IsNewItem ? "A instalar" : "No instalada";
 
-    /// <summary>Clave de cepillo XAML para el texto del estado.</summary>
+    /// <summary>Clave del pincel XAML para el texto del estado.</summary>
     public string InstallStatusBrushKey => IsInstalled
         ? "Brush.State.Success" : IsNewItem ? "Brush.State.Info" : "MutedTextBrush";
 
-    /// <summary>Clave de cepillo XAML para el fondo de la píldora de estado.</summary>
+    /// <summary>Clave del pincel XAML para el fondo de la píldora de estado.</summary>
     public string InstallStatusBackgroundBrushKey => IsInstalled
         ? "Brush.Channel.Stable.Background" : IsNewItem ? "Brush.Channel.Beta.Background" : "PlatformBadgeBackgroundBrush";
 
-    /// <summary>Clave de cepillo XAML para el borde de la píldora de estado.</summary>
+    /// <summary>Clave del pincel XAML para el borde de la píldora de estado.</summary>
     public string InstallStatusBorderBrushKey => IsInstalled
         ? "Brush.Channel.Stable.Border" : IsNewItem ? "Brush.Channel.Beta.Border" : "PlatformBadgeBorderBrush";
 
