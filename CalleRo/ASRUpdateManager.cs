@@ -100,12 +100,6 @@ public class ASRUpdateManager
         public VersionFilterKind Kind { get; set; }
     }
 
-    /// <summary>The API's version entry: the published hash is read into the internal PackageSha256.</summary>
-    private sealed class VersionResponse : SyreRaASRVersion
-    {
-        public string? packageSha256 { get; set; }
-    }
-
     #endregion
 
     #region API de versiones
@@ -121,14 +115,10 @@ public class ASRUpdateManager
     public async Task<List<SyreRaASRVersion>> GetAvailableVersionsAsync(string? appId = null)
     {
         var path = string.IsNullOrWhiteSpace(appId) ? "api/versions" : $"api/versions?appId={Uri.EscapeDataString(appId)}";
-        var versions = await Http.GetFromJsonAsync<List<VersionResponse>>(new Uri(_baseUri, path), JsonOptions) ?? new();
-        foreach (var version in versions)
-            version.PackageSha256 = version.packageSha256 ?? string.Empty;
-
+        var versions = await Http.GetFromJsonAsync<List<SyreRaASRVersion>>(new Uri(_baseUri, path), JsonOptions) ?? new();
         return versions
             .OrderByDescending(v => v.publishedAtUtc)
             .ThenByDescending(v => v.version)
-            .Cast<SyreRaASRVersion>()
             .ToList();
     }
 

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace CalleRo;
 
 /// <summary>Selección cumulativa de releases posteriores a la instalada.</summary>
@@ -43,6 +45,8 @@ public class SyreRaASRVersion
     public float version { get; set; }
     public string description { get; set; } = string.Empty;
     public string downloadUrl { get; set; } = string.Empty;
+    /// <summary>The package hash that the versions API publishes as packageSha256.</summary>
+    [JsonInclude]
     internal string PackageSha256 { get; set; } = string.Empty;
     public bool isBeta { get; set; }
     /// <summary>Subcarpeta de instalación.</summary>
